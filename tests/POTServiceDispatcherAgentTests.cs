@@ -23,8 +23,6 @@ using Xunit;
 
 public class POTServiceDispatcherAgentTests
 {
-    private const string Source = "<source_database_name>source</source_database_name><source_database_server>127.0.0.1,54329</source_database_server><source_database_credentials>-U postgres</source_database_credentials>";
-
     private readonly string magicBucket = ConfigurationManager.AppSettings["MagicBucket"];
     private readonly string repository = ConfigurationManager.AppSettings["Repository"];
     private readonly DispatcherAgentBase agent;
@@ -52,6 +50,13 @@ public class POTServiceDispatcherAgentTests
     {
         OutboxItem item = new OutboxItem { ContentData = String.Format("<DataFields>{0}</DataFields>", fields) };
         return agent.SendItem(item, recipients, false).ToList();
+    }
+
+    private string ExportFields(string fileName, string table, int timeout)
+    {
+        return String.Format("<fileName>{0}</fileName><table>{1}</table><source_database_name>source</source_database_name><source_database_server>127.0.0.1,54329</source_database_server>"
+            + "<source_database_credentials>-U postgres</source_database_credentials><start_date>2026-01-01</start_date><end_date>2026-02-01</end_date>"
+            + "<source_magicbucket>{2}</source_magicbucket><source_timeout>{3}</source_timeout>", fileName, table, magicBucket, timeout);
     }
 
     private static string Psql(string database, string sql, string input)
@@ -98,7 +103,7 @@ public class POTServiceDispatcherAgentTests
     [Fact]
     public void UnsafeTableNamesAreRefused()
     {
-        AssertFailed(Send(2, "<fileName>a.dat</fileName><table>BT;Log</table>" + Source), "Invalid table name on export");
+        AssertFailed(Send(2, ExportFields("a.dat", "BT;Log", 60000)), "Invalid table name on export");
         AssertFailed(Send(3, "<fileName>a.dat</fileName><table>BT;Log</table>"), "Invalid table name.");
     }
 
@@ -148,8 +153,7 @@ public class POTServiceDispatcherAgentTests
         Psql("source", "TRUNCATE BTLog", "");
         Psql("source", "COPY BTLog FROM STDIN", "1\t2026-01-05 10:00:00\tinside\n2\t2025-12-31 23:59:59\tbefore\n3\t2026-01-31 23:00:00\tinside too\n4\t2026-02-01 00:00:00\tafter\n");
 
-        AssertAcknowledged(Send(2, "<fileName>export.dat</fileName><table>BTLog</table><start_date>2026-01-01</start_date><end_date>2026-02-01</end_date><source_timeout>60000</source_timeout>"
-            + Source + String.Format("<source_magicbucket>{0}</source_magicbucket>", magicBucket)));
+        AssertAcknowledged(Send(2, ExportFields("export.dat", "BTLog", 60000)));
 
         Assert.Equal("1\t2026-01-05 10:00:00\tinside\n3\t2026-01-31 23:00:00\tinside too\n", File.ReadAllText(magicBucket + "export.dat"));
         OutboxItem store = Assert.Single(CommonClientDispatcher.Outbox);
@@ -177,7 +181,6 @@ public class POTServiceDispatcherAgentTests
         File.WriteAllText(magicBucket + "import.dat", "1\tx\n");
         AssertFailed(Send(3, "<fileName>import.dat</fileName><table>Missing</table>"), "relation \"missing\" does not exist");
 
-        AssertFailed(Send(2, "<fileName>slow.dat</fileName><table>BTLog</table><start_date>2026-01-01</start_date><end_date>2026-02-01</end_date><source_timeout>0</source_timeout>"
-            + Source + String.Format("<source_magicbucket>{0}</source_magicbucket>", magicBucket)), "TIMEOUT (0)ms on Exported table <BTLog>");
+        AssertFailed(Send(2, ExportFields("slow.dat", "BTLog", 0)), "TIMEOUT (0)ms on Exported table <BTLog>");
     }
 }
