@@ -486,6 +486,14 @@ namespace Fenlalio.Communication.Library.POTServiceDispatcherAgent
                     
                     if (completed)
                     {
+                        if (p.ExitCode != 0 || !String.IsNullOrEmpty(error.ToString()))
+                        {
+                            String message = String.Format("Error (exit code {0}) on Exported table <{1}> in database <{2}> to file <{3}>. Error: {4}", p.ExitCode, table, source_database_name, filename, Tail(error.ToString()));
+                            AddErrorsToDeliveryReportList(reports, recipient, message);
+                            LogHelper.Instance.Error(message);
+                            return false;
+                        }
+
                         LogHelper.Instance.Info(String.Format("Exported table <{0}> in database <{1}> to file <{2}>", table, source_database_name, filename));
 
                         //get file hash

@@ -181,6 +181,9 @@ public class POTServiceDispatcherAgentTests
         File.WriteAllText(magicBucket + "import.dat", "1\tx\n");
         AssertFailed(Send(3, "<fileName>import.dat</fileName><table>Missing</table>"), "relation \"missing\" does not exist");
 
+        AssertFailed(Send(2, ExportFields("nofunction.dat", "Missing", 60000)), "function missingexport");
+        Assert.Empty(CommonClientDispatcher.Outbox);
+
         AssertFailed(Send(2, ExportFields("slow.dat", "BTLog", 0)), "TIMEOUT (0)ms on Exported table <BTLog>");
     }
 }
