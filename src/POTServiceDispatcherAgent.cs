@@ -131,7 +131,6 @@ namespace Fenlalio.Communication.Library.POTServiceDispatcherAgent
                     if (result_ok)
                     {
                         StringBuilder zipErrorMessages = new StringBuilder();
-                        CommonClientDispatcher objResponseDispatcher = new CommonClientDispatcher();
 
                         LogHelper.Instance.Info(String.Format("Zipping file <{0}>", strFilename));
                         filename_new = this.ZipFile(strFilename, zipErrorMessages, out result_ok);
