@@ -194,7 +194,7 @@ namespace Fenlalio.Communication.Library.POTServiceDispatcherAgent
                                 {
                                     String message = String.Format("Couldn't send to be imported the archive {0}.", strFilename);
                                     LogHelper.Instance.Error(message);
-                                    AddErrorsToDeliveryReportList(lstSent, firstRecipient, String.Format("Couldn't send to be imported the archive {0}.", strFilename));
+                                    AddErrorsToDeliveryReportList(lstSent, firstRecipient, message);
                                     result_ok = false;
                                 }
                             }
