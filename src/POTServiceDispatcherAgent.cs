@@ -234,16 +234,16 @@ namespace Fenlalio.Communication.Library.POTServiceDispatcherAgent
 
         private bool ImportBackup(String filename, String table, List<DeliveryReport> reports, CommunicationAddress recipient)
         {
-            String configFilePath = null;
-            String cstrPathConfigFile = null;
+            String formatOption = null;
+            String formatFilePath = null;
             
             //generic
-            configFilePath = "-N";
+            formatOption = "-N";
 
             //new format
             if (!String.IsNullOrEmpty(importFormatFileDirectory)) {
-                cstrPathConfigFile = String.Format("{0}\\{1}-new-format.xml", importFormatFileDirectory, table);
-                if (File.Exists(cstrPathConfigFile)) { configFilePath = String.Format("-f {0}", cstrPathConfigFile); }
+                formatFilePath = String.Format("{0}\\{1}-new-format.xml", importFormatFileDirectory, table);
+                if (File.Exists(formatFilePath)) { formatOption = String.Format("-f {0}", formatFilePath); }
             }
             
             if (targetDatabaseServer == null || targetDatabaseName == null) {
@@ -256,8 +256,8 @@ namespace Fenlalio.Communication.Library.POTServiceDispatcherAgent
                 return false;
             }
 
-            //Example: bcp <table> in <Filename> -S <server> -d <database> -U username> -P <password> -f <configFile> -k -q -b 10000
-            String arguments = String.Format(" -S {0} -d {1} {2} -k -q {3} -b {4}", targetDatabaseServer, targetDatabaseName, targetDatabaseCredentials, configFilePath, numberOfRowsPerBatch);
+            //Example: bcp <table> in <Filename> -S <server> -d <database> -U username> -P <password> -f <formatFile> -k -q -b 10000
+            String arguments = String.Format(" -S {0} -d {1} {2} -k -q {3} -b {4}", targetDatabaseServer, targetDatabaseName, targetDatabaseCredentials, formatOption, numberOfRowsPerBatch);
             StringBuilder output = new StringBuilder();
             StringBuilder error = new StringBuilder();
 
